@@ -89,6 +89,7 @@ public class ConverterTests : IDisposable
         XmlNode refinery = doc.SelectSingleNode("greet/data/processes/stationary[@id='100']");
         string output = Attr(refinery, "output/@id"), input = Attr(refinery, "input/@id");
         Assert.Equal("0.9", Attr(refinery, $"carbon_matrix/cell[@output='{output}' and @input='{input}']/@value"));
+        Assert.Equal("0", Attr(transport, "carbon_matrix/cell/@value"));
 
         XmlNode pathway = doc.SelectSingleNode("greet/data/pathways/pathway[@id='22']");
         string from = Attr(pathway, "vertex[@model='100']/@id"), to = Attr(pathway, "vertex[@model='101']/@id");
@@ -118,6 +119,8 @@ public class ConverterTests : IDisposable
             Assert.Equal(0.45, Number(Attr(vehicles, "vehicle[@id='2']/mode/plant/emission[@gas='1']/entry/@value")), 9);
             double shares = vehicles.SelectNodes("vehicle[@id='3']/mode/vmt_share/entry/@value").Cast<XmlNode>().Sum(v => Number(v.Value));
             Assert.Equal(100, shares, 9);
+            // The cd mode takes the table row whose distance is closest to 30 miles.
+            Assert.StartsWith("900;Btu/mi;", Attr(vehicles, "vehicle[@id='3']/mode[@name='cd']/plant/fuel/consumption/entry/@value"));
 
             XmlNode data = vehicles.ParentNode;
             Assert.StartsWith("14.42;g/kWh;", Attr(data, "modes/mode[@name='Ocean barge']/bsfc_adjustment/entry/@value"));
@@ -148,6 +151,8 @@ public class ConverterTests : IDisposable
 
         DataFormatConverter.UpgradeToLatestVersion(sample, "_backup");
         Assert.True(File.Exists(PathOf("Temp/sample_backup1.greet")));
+        Assert.Equal(PathOf("sample-Upgraded v3-Upgraded v4.greet"), DataFormatConverter.UpgradeToLatestVersion(PathOf("sample-Upgraded v3.greet"), "_backup"));
+        Assert.True(File.Exists(PathOf("Temp/sample-Upgraded v3_backup.greet")));
 
         File.WriteAllText(PathOf("other.greet"), "<greet />");
         Exception error = Assert.Throws<Exception>(() => DataFormatConverter.UpgradeToLatestVersion(PathOf("other.greet"), "_backup"));

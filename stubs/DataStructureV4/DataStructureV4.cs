@@ -315,7 +315,11 @@ namespace Greet.DataStructureV4.Entities
         public List<VehicleModePowerPlant> Plants = new List<VehicleModePowerPlant>();
         public ParameterTS VMTShare;
 
-        public VehicleOperationalMode(GData data) { }
+        /// <summary>A new mode, with a 0 % distance share registered in the data.</summary>
+        public VehicleOperationalMode(GData data)
+        {
+            VMTShare = new ParameterTS(data, "%", 0, 0, "vmt_share");
+        }
 
         internal XmlElement ToXmlNode(XmlDocument doc)
         {
@@ -324,8 +328,7 @@ namespace Greet.DataStructureV4.Entities
             Vehicle.Set(node, "name", Name);
             Vehicle.Set(node, "picture", PictureName);
             Vehicle.Set(node, "notes", Notes);
-            if (VMTShare != null)
-                node.AppendChild(VMTShare.ToXmlNode(doc, "vmt_share"));
+            node.AppendChild(VMTShare.ToXmlNode(doc, "vmt_share"));
             foreach (VehicleModePowerPlant plant in Plants)
                 node.AppendChild(plant.ToXmlNode(doc));
             return node;
