@@ -828,7 +828,7 @@ namespace Greet.Model.DataConverter
                 // Falls back to gzip when the file does not load as plain XML; the decompressed
                 // copy goes to a temporary file in the current directory, which is deleted
                 // afterwards.
-                FileStream ms = new FileStream(filenameIn, FileMode.Open);
+                using FileStream ms = new FileStream(filenameIn, FileMode.Open);
                 MemoryStream ms2 = new MemoryStream();
                 CompDecomp.Decompress(ms, ms2);
                 ms2.Position = 0;
@@ -897,7 +897,7 @@ namespace Greet.Model.DataConverter
                             year2 = val.Groups[10].Value;
 
                         if (val.Groups.Count >= 8)
-                            year2 = val.Groups[8].Value;
+                            year3 = val.Groups[8].Value;
                     }
 
                     //Handle new Quantity names here
@@ -1071,7 +1071,7 @@ namespace Greet.Model.DataConverter
                         else
                         {
                             weightedTotal += new UnitLib3.LightValue(share, 123009u);
-                            fuelFactors.Add(new UnitLib3.LightValue(share, UnitLib3.DimensionUtils.Minus(123009u, 192u)));
+                            fuelFactors.Add(new UnitLib3.LightValue(1, UnitLib3.DimensionUtils.Minus(123009u, 192u)));
                         }
                         fuelShares.Add(share);
                         enginePlant.FuelUsed.Add(fuelRef as V4Entities.InputResourceReference);

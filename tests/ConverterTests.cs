@@ -129,6 +129,16 @@ public class ConverterTests : IDisposable
             Assert.StartsWith("2015;;0;;True;", Attr(data, "../basic_parameters/@current_year"));
             Assert.StartsWith("200;mi;", Attr(data, "processes/transportation/step/distance/entry/@value"));
         }
+
+        // Fuels without a heating value still get their whole shares, and a date in the last
+        // trailing field moves to the middle one.
+        File.WriteAllText(v3, File.ReadAllText(v3).Replace("<fuel resource=\"3\" share=\"1\" />", "<fuel resource=\"3\" share=\"0.5\" /><fuel resource=\"4\" share=\"0.5\" />")
+            .Replace("urban_share=\"62;0;True;percentage;;;;;\" base_mpg=\"1\"", "urban_share=\"62;0;True;percentage;;;a;b;2014-05-01\" base_mpg=\"1\""));
+        Assert.True(DataFormatConverter.Convert(v3, PathOf("v4.greet"), 4));
+        XmlNode changed = Load(PathOf("v4.greet")).SelectSingleNode("greet/data/vehicles");
+        double sum = changed.SelectNodes("vehicle[@id='2']/mode/plant/fuel/consumption/entry/@value").Cast<XmlNode>().Sum(v => Number(v.Value));
+        Assert.Equal(112194 / (25 * 1.25) * 1055.05585262 / 1609.344, sum, 6);
+        Assert.EndsWith(";b;2014-05-01;a", Attr(changed, "vehicle[@id='1']/@urban_share"));
     }
 
     [Fact]
