@@ -486,10 +486,10 @@ namespace Greet.Model.DataConverter
 
                 // Every v3 process must exist in the v2 dataset, or this lookup throws.
                 var v2p = gProject2.Dataset.ProcessesData[v3.Id];
-                var CarbonTransMatrix = new Dictionary<Guid, Dictionary<Guid, double>>();
+                var carbonTransMatrix = new Dictionary<Guid, Dictionary<Guid, double>>();
                 foreach (var o in outputs)
                 {
-                    CarbonTransMatrix.Add(o.Value, new Dictionary<Guid, double>());
+                    carbonTransMatrix.Add(o.Value, new Dictionary<Guid, double>());
                     foreach (var i in inputs)
                     {
                         double val = 0;
@@ -504,13 +504,13 @@ namespace Greet.Model.DataConverter
                             val = 0;
 
 
-                        CarbonTransMatrix[o.Value].Add(i.Value, val);
+                        carbonTransMatrix[o.Value].Add(i.Value, val);
                     }
                 }
 
                 #endregion
 
-                v3.CarbonTransMatrix = CarbonTransMatrix;
+                v3.CarbonTransMatrix = carbonTransMatrix;
             }
 
 
@@ -786,25 +786,25 @@ namespace Greet.Model.DataConverter
 
         }
 
-        private static void FixLoss(nLoss nLoss)
+        private static void FixLoss(nLoss loss)
         {
-            if (nLoss != null)
+            if (loss != null)
             {
                 // Loss rate units follow the dependency: a plain percentage, percent per meter, or
                 // percent per second.
-                if (nLoss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Always)
+                if (loss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Always)
                 {
-                    nLoss.Rate.UnitGroupName = "percentage";
+                    loss.Rate.UnitGroupName = "percentage";
                 }
-                else if (nLoss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Distance)
+                else if (loss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Distance)
                 {
                     Greet.UnitLib.LightValue lv = new Greet.UnitLib.LightValue("percent/meters", 0);
-                    nLoss.Rate.UnitGroupName = lv.QuantityName;
+                    loss.Rate.UnitGroupName = lv.QuantityName;
                 }
-                else if (nLoss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Time)
+                else if (loss.Dependency == Greet.DataStructureV3.Interfaces.Enumerators.LossDependency.Time)
                 {
                     Greet.UnitLib.LightValue lv = new Greet.UnitLib.LightValue("percent/seconds", 0);
-                    nLoss.Rate.UnitGroupName = lv.QuantityName;
+                    loss.Rate.UnitGroupName = lv.QuantityName;
                 }
             }
         }
@@ -850,54 +850,52 @@ namespace Greet.Model.DataConverter
             bool bConverted = false;
 
             var updated = new List<string>();
-            // Matches a quoted value of ten semicolon separated fields; group 1 is the whole
+            // Matches a quoted value of nine semicolon separated fields; group 1 is the whole
             // value, groups 2 and 3 the two numbers, group 4 True or False, group 5 the unit
             // group, and groups 8 to 10 the three trailing fields.
             string valPattern = "=\"(([^\";]*?)(?=;);([^\";]*?)(?=;);(True|False)(?=;);([^;]*)(?=;);([^;]*)(?=;);(.*?)(?=;);(.*?)(?=;);(.*?)(?=;);(.*?))\"";
             Regex valPatternRegex = new Regex(valPattern);
 
-            Match val;
+            Match match;
 
             string unitGroupNameStr;
             string unitStr;
 
             foreach (string line in File.ReadLines(filenameIn))
             {
-                string vals = line;
+                string updatedLine = line;
                 // Matching runs on HTML-decoded text, but the write back goes to the raw line, so
                 // the old and new values are encoded again in the same way before they are
                 // replaced.
-                string temp0 = System.Web.HttpUtility.HtmlDecode(line);
-                string temp = temp0;
+                string decodedLine = HttpUtility.HtmlDecode(line);
                 // Each match is replaced in the decoded copy of the line, so the loop moves on to
                 // the next old style value and ends when none is left.
-                while ((val = valPatternRegex.Match(temp)).Success)
+                while ((match = valPatternRegex.Match(decodedLine)).Success)
                 {
-                    string group = val.Groups[5].Value;
+                    string group = match.Groups[5].Value;
                     // The old "corn_mass" group is read as plain "mass" for the unit lookup.
-                    if (val.Groups[5].Value == "corn_mass")
+                    if (match.Groups[5].Value == "corn_mass")
                         group = "mass";
 
-                    string year1 = val.Groups[8].Value,
-                           year2 = val.Groups[9].Value,
-                           year3 = val.Groups[10].Value;
+                    string trailingField1 = match.Groups[8].Value,
+                           trailingField2 = match.Groups[9].Value,
+                           trailingField3 = match.Groups[10].Value;
 
 
 
-                    DateTime temp2;
                     // When the last trailing field parses as a date, the trailing fields are
                     // reordered before the value is written back.
-                    if (DateTime.TryParse(year3, out temp2))
+                    if (DateTime.TryParse(trailingField3, out _))
                     {
 
                         
-                        if (val.Groups.Count >= 9)
-                            year1 = val.Groups[9].Value;
-                        if (val.Groups.Count >= 10)
-                            year2 = val.Groups[10].Value;
+                        if (match.Groups.Count >= 9)
+                            trailingField1 = match.Groups[9].Value;
+                        if (match.Groups.Count >= 10)
+                            trailingField2 = match.Groups[10].Value;
 
-                        if (val.Groups.Count >= 8)
-                            year3 = val.Groups[8].Value;
+                        if (match.Groups.Count >= 8)
+                            trailingField3 = match.Groups[8].Value;
                     }
 
                     //Handle new Quantity names here
@@ -930,8 +928,8 @@ namespace Greet.Model.DataConverter
                     else
                     {
                         string newQuantityName = UnitLib3.ConversionFromOLDUnitLib.NewQuantityFromGroup(group);
-                        var zzzz = UnitLib3.Units.QuantityList[newQuantityName];
-                        unitStr = zzzz.Units[zzzz.PreferedUnitIdx].Expression;
+                        var quantity = UnitLib3.Units.QuantityList[newQuantityName];
+                        unitStr = quantity.Units[quantity.PreferedUnitIdx].Expression;
                         unitGroupNameStr = newQuantityName;
                     }
 
@@ -948,24 +946,24 @@ namespace Greet.Model.DataConverter
 
 
 
-                    string valueStr = val.Groups[2].Value + ";"+
+                    string valueStr = match.Groups[2].Value + ";"+
                                        unitStr + ";" +
-                                      val.Groups[3].Value + ";" +
+                                      match.Groups[3].Value + ";" +
                                        unitStr + ";" +
-                                      val.Groups[4].Value + ";" +
-                                      val.Groups[6].Value + ";" +
-                                      val.Groups[7].Value + ";" +
-                                        year1 + ";" +
-                                        year2 + ";" +
-                                        year3;
+                                      match.Groups[4].Value + ";" +
+                                      match.Groups[6].Value + ";" +
+                                      match.Groups[7].Value + ";" +
+                                        trailingField1 + ";" +
+                                        trailingField2 + ";" +
+                                        trailingField3;
                     // The encoded form must match how the attribute text appears in the file: CR
                     // and LF as character references and apostrophes left as they are.
-                    string oldValueStr = HttpUtility.HtmlEncode(val.Groups[1].Value).Replace("\r", "&#xD;").Replace("\n", "&#xA;").Replace("&#39;", "'");
+                    string oldValueStr = HttpUtility.HtmlEncode(match.Groups[1].Value).Replace("\r", "&#xD;").Replace("\n", "&#xA;").Replace("&#39;", "'");
                     string newValueStr = HttpUtility.HtmlEncode(valueStr).Replace("\r", "&#xD;").Replace("\n", "&#xA;").Replace("&#39;", "'");
-                    temp = temp.Replace(val.Groups[1].Value, valueStr);
-                    vals = vals.Replace(oldValueStr, newValueStr);
+                    decodedLine = decodedLine.Replace(match.Groups[1].Value, valueStr);
+                    updatedLine = updatedLine.Replace(oldValueStr, newValueStr);
                 }
-                updated.Add(vals);
+                updated.Add(updatedLine);
                 
 
             }
