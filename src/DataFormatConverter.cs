@@ -313,8 +313,7 @@ namespace Greet.Model.DataConverter
                 if (v3 is TransportationProcess)
                 {
                     //The steps need ids
-                    var tp = (v3 as TransportationProcess);
-                    var steps = new List<TransportationStep>();
+                    var tp = v3 as TransportationProcess;
                     short x = 0;
                     foreach (var v3step in tp.TransportationSteps.Values)
                     {
@@ -324,7 +323,6 @@ namespace Greet.Model.DataConverter
                         v3step.Id = new Guid(v3.Id, 206, x, new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
                         guidsByObject.Add(v3step.Id, v3step);
 
-                        steps.Add(v3step);
                         x++;
                     }
                 }
@@ -403,10 +401,8 @@ namespace Greet.Model.DataConverter
                     short x = 1;
                     foreach (var item in proc.CoProducts)
                     {
-                        CoProduct _item = (CoProduct) item;
-
-                        _item.id = new Guid(v3.Id, 0, x, new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
-                        guidsByObject.Add(_item.id, _item);
+                        item.id = new Guid(v3.Id, 0, x, new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
+                        guidsByObject.Add(item.id, item);
                         outputs.Add(x, item.id);
                         if (!guidList.Contains(item.id))
                             guidList.Add(item.id);
@@ -417,10 +413,8 @@ namespace Greet.Model.DataConverter
                     }
 
                     short z = 0;
-                    foreach (var _input in proc.OtherInputs)
+                    foreach (Input input in proc.OtherInputs)
                     {
-                        Input input = (Input) _input;
-
                         input.id = new Guid(v3.Id, 4369, z,
                             new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
                         guidsByObject.Add(input.id, input);
@@ -441,9 +435,8 @@ namespace Greet.Model.DataConverter
                     {
                         if (proc.Group.Shares != null)
                         {
-                            foreach (var _input in proc.Group.Shares)
+                            foreach (Input input in proc.Group.Shares)
                             {
-                                Input input = (Input) _input;
                                 input.id = new Guid(v3.Id, 4369, z,
                                     new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
                                 guidsByObject.Add(input.id, input);
@@ -460,9 +453,8 @@ namespace Greet.Model.DataConverter
 
                         if (proc.Group.Group_amount_inputs != null)
                         {
-                            foreach (var _input in proc.Group.Group_amount_inputs)
+                            foreach (Input input in proc.Group.Group_amount_inputs)
                             {
-                                Input input = (Input) _input;
                                 input.id = new Guid(v3.Id, 4369, z,
                                     new Byte[] {0, 0, 0, 0, 0, 0, 0, 0});
                                 guidsByObject.Add(input.id, input);
@@ -590,7 +582,6 @@ namespace Greet.Model.DataConverter
                     prevVertex = feedVertex;
                 }
 
-                short index = 0;
                 foreach (var v2Ref in v2Path.ProcessReferences)
                 {
                     Vertex vertex = new Vertex(v2Ref.ModelId);
@@ -668,7 +659,6 @@ namespace Greet.Model.DataConverter
                     }
                     
 
-                    index++;
                     prevVertex = vertex;
                 }
 
@@ -743,12 +733,11 @@ namespace Greet.Model.DataConverter
             {
                 foreach (var item in mix.FuelProductionEntities)
                 {
-                    var wiItem = (FuelProductionEntity)item;
-                    if (wiItem is PathwayProductionEntity)
+                    if (item is PathwayProductionEntity)
                     {
                         //The fuel references a pathway
-                        var pathway = gProject3.Dataset.PathwaysData[wiItem.MixOrPathwayId];
-                        (wiItem as PathwayProductionEntity).OutputReference = pathway.MainOutput;
+                        var pathway = gProject3.Dataset.PathwaysData[item.MixOrPathwayId];
+                        (item as PathwayProductionEntity).OutputReference = pathway.MainOutput;
                     }
                 }
             }
@@ -771,8 +760,7 @@ namespace Greet.Model.DataConverter
                 {
                     foreach (var step in (proc as TransportationProcess).Steps)
                     {
-                        var stepEntity = (TransportationStep)step;
-                        FixLoss(stepEntity.Loss);
+                        FixLoss(step.Loss);
                     }
                 }
             }
@@ -858,7 +846,6 @@ namespace Greet.Model.DataConverter
 
             Match match;
 
-            string unitGroupNameStr;
             string unitStr;
 
             foreach (string line in File.ReadLines(filenameIn))
@@ -930,7 +917,6 @@ namespace Greet.Model.DataConverter
                         string newQuantityName = UnitLib3.ConversionFromOLDUnitLib.NewQuantityFromGroup(group);
                         var quantity = UnitLib3.Units.QuantityList[newQuantityName];
                         unitStr = quantity.Units[quantity.PreferedUnitIdx].Expression;
-                        unitGroupNameStr = newQuantityName;
                     }
 
                     // Percentages and dates get fixed unit strings whatever the unit lookup above
@@ -1072,7 +1058,7 @@ namespace Greet.Model.DataConverter
                             fuelFactors.Add(new UnitLib3.LightValue(1, UnitLib3.DimensionUtils.Minus(123009u, 192u)));
                         }
                         fuelShares.Add(share);
-                        enginePlant.FuelUsed.Add(fuelRef as V4Entities.InputResourceReference);
+                        enginePlant.FuelUsed.Add(fuelRef);
                         enginePlant.FuelConsumptions.Add(new V4Entities.ParameterTS());
                         var chargingEfficiency = new V4Entities.ParameterTS(data, "%", 100, 0, "");
                         chargingEfficiency[0].UseOriginal = true;
